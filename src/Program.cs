@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Text;
+using System.Threading;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
@@ -64,7 +65,7 @@ internal static class UpdateInstaller {
                 File.WriteAllText(update.Ready, "ready");
                 // Waits at most 120000 ms (two minutes) for the workbench to exit before the
                 // installer replaces its files.
-                if (!current.WaitForExit(120000)) {
+                if (!SpinWait.SpinUntil(() => current.HasExited, 120000)) {
                     SaveResult(update, "failed", "工作台未能在安装前退出，请重新打开工作台后重试。");
                     return 1;
                 }
