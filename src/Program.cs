@@ -49,7 +49,7 @@ internal static class UpdateInstaller {
     private const string HandoffVariable = "BRINETOR_UPDATE_HANDOFF";
 
     internal static int Run() {
-        string pathValue = Environment.GetEnvironmentVariable(HandoffVariable);
+        string handoffJson = Environment.GetEnvironmentVariable(HandoffVariable);
         // Cleared right after reading so the restarted workbench and the installer do not inherit
         // the handoff.
         Environment.SetEnvironmentVariable(HandoffVariable, null);
@@ -57,7 +57,7 @@ internal static class UpdateInstaller {
         Handoff update;
         try {
             // A missing variable, bad JSON or an exited Pid ends here with 1 and no report.
-            update = Json.Deserialize<Handoff>(pathValue);
+            update = Json.Deserialize<Handoff>(handoffJson);
             if (update == null || !File.Exists(update.Installer)) return 1;
             using (Process current = Process.GetProcessById(update.Pid)) {
                 // The ready file is written only after the process handle is open, so the waiting
